@@ -1,0 +1,28 @@
+namespace Dorbeza.Client.Linux.Services;
+
+using System.Threading.Tasks;
+
+public class HeadlessDialogService : IDialogService
+{
+    public Task AlertQueuedAsync(string message, string title)
+    {
+        System.Console.WriteLine(title + " : " + message);
+        return Task.CompletedTask;
+    }
+
+    public Task<bool> PromptQueuedAsync(string question, string title)
+    {
+        System.Console.WriteLine(title + " : " + question);
+        System.Console.WriteLine("[Y] yes, [N] no");
+        // Any key other than Y or y counts as No.
+        var response = System.Console.ReadKey();
+        return Task.FromResult(response.KeyChar is 'Y' or 'y');
+    }
+
+    public Task<string?> PickFolderAsync()
+    {
+        System.Console.WriteLine("Enter folder path:");
+        // Returns null at end of input, which callers treat as cancelled.
+        return Task.FromResult(System.Console.ReadLine());
+    }
+}
