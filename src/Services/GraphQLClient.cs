@@ -10,7 +10,7 @@ using Microsoft.Extensions.Logging;
 using Dorbeza.Client.Linux;
 using Dorbeza.Models.GraphQL;
 
-using ZalraVex.Core;
+using MuseHub.Core;
 
 using Polly.CircuitBreaker;
 using Polly.Timeout;
@@ -62,9 +62,9 @@ public sealed class GraphQLClient(ILogger<GraphQLClient> logger, IHttpClientFact
       GraphQLRequest<RequestType> persistedRequest = new() {
         OperationName = operationName,
         Variables = variables,
-        Extensions = new GraphQLExtensions(persistedQuery: new GraphQLPersistedQuery(
-            version: 1,
-            sha256Hash: hash
+        Extensions = new GraphQLExtensions(PersistedQuery: new GraphQLPersistedQuery(
+            Version: 1,
+            Hash: hash
             ))
       };
 

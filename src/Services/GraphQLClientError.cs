@@ -7,8 +7,6 @@ using System.Text.Json.Serialization.Metadata;
 
 using Microsoft.Extensions.Logging;
 
-using Muse.Json;
-using Muse.Json.Serialization;
 using Dorbeza.Models;
 using Dorbeza.Models.GraphQL;
 

@@ -51,7 +51,7 @@ public class App : Application {
 			WindowState = WindowState.Minimized,
 			Width = 10,
 			Height = 10,
-			SystemDecorations = SystemDecorations.None,
+			WindowDecorations = WindowDecorations.None,
 			WindowStartupLocation = WindowStartupLocation.CenterScreen,
 			Background = new SolidColorBrush(Colors.Transparent),
 			Icon = new(new Bitmap(iconStream))

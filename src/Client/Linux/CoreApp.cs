@@ -256,7 +256,7 @@ public class CoreApp
         
         // Log app open
         var downloadCount = Services.GetRequiredService<MuseHubStateManager>().GetItemStateList()
-            .Count(x => x != null && x.State == DownloadState.Completed && !x.IsHidden);
+            .Count(x => x != null && x.State == DownloadState.Installed && !x.IsHidden);
         AnalyticsManager.Instance.TrackEvent(new AnalyticEvent(NativeAppEventType.AppOpen)
         {
             Params = [new EventParam("products_installed", (double)downloadCount)]
@@ -297,7 +297,7 @@ public class CoreApp
         }
         foreach (var sound in MuseSoundsToUninstall)
         {
-            var uninstallResult = downloader.DeleteDownload(ItemType.Instrument, sound);
+            var uninstallResult = downloader.DeleteDownload(ItemType.Library, sound);
             if (uninstallResult.IsFailure)
             {
                 _logger.LogError("Failed to uninstall MuseSound '{Sound}': {Reason}", sound, uninstallResult.Error);
@@ -340,7 +340,7 @@ public class CoreApp
         // Configure HttpClient
         services.AddHttpClient("GraphQLClient", client =>
             {
-                client.BaseAddress = new("https://customers-api.hub.example/graphql");
+                client.BaseAddress = new(Environment.GetEnvironmentVariable("COSMOS_API_URL") ?? "https://customers-api.hub.example/graphql");
                 client.Timeout = TimeSpan.FromSeconds(90);
                 client.DefaultRequestHeaders.UserAgent.ParseAdd($"MuseSoundsManager/{Constants.AppMuseVersion} (Linux {Environment.OSVersion.Version}; {Architecture.X64}; .NET {Environment.Version})");
                 client.DefaultRequestVersion = new Version(2, 0);

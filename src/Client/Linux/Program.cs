@@ -50,11 +50,11 @@ public static class Program
 
                 // Wait until there is no work left
                 logger.LogInformation("Waiting until no more work is remaining");
-                // Polls once a second until no item is fetching, queued or processing; failed or
+                // Polls once a second until no item is waiting, downloading or installing; failed or
                 // finished items don't hold it open.
-                while (client.GetItemStateList().Any(x => x.State == DownloadState.FETCHING ||
-                                                          x.State == DownloadState.QUEUED ||
-                                                          x.State == DownloadState.PROCESSING))
+                while (client.GetItemStateList().Any(x => x.State == DownloadState.WaitingForDownload ||
+                                                          x.State == DownloadState.Downloading ||
+                                                          x.State == DownloadState.Installing))
                 {   
                     await Task.Delay(TimeSpan.FromSeconds(1));
                 }

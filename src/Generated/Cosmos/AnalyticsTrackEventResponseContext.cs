@@ -4,8 +4,8 @@ using System.Text.Json.Serialization.Metadata;
 namespace Dorbeza.Generated.Cosmos;
 
 [JsonSourceGenerationOptions(WriteIndented = false)]
-[global::System.Text.Json.Serialization.JsonSerializable(typeof(global::Dorbeza.Models.GraphQL.GraphQLResponse<global::AnalyticsTrackEventResponse>))]
-[global::System.Text.Json.Serialization.JsonSerializable(typeof(global::AnalyticsTrackEventResponse))]
+[global::System.Text.Json.Serialization.JsonSerializable(typeof(global::Dorbeza.Models.GraphQL.GraphQLResponse<global::Dorbeza.Generated.Cosmos.AnalyticsTrackEventResponse>))]
+[global::System.Text.Json.Serialization.JsonSerializable(typeof(global::Dorbeza.Generated.Cosmos.AnalyticsTrackEventResponse))]
 public partial class AnalyticsTrackEventResponseContext : JsonSerializerContext, IJsonTypeInfoResolver
 {
 }

@@ -18,7 +18,7 @@ public sealed class SearchLibrariesQuery : IGraphQLOperation<SearchLibrariesResp
 
     public string Body { get; }  = @"query SearchLibraries($locale: String) { products_search(libraryCompatibility: dorbezaSoundManager, productType: library) { items { ... on ProductLibrary { id productType partner { name websiteUrl } title(locale: {locale: $locale}) subtitle(locale: {locale: $locale}) description(locale: {locale: $locale}) releaseDate features(locale: {locale: $locale}) iconImageUrl latestVersion downloadSize previews { ... on ProductPreviewBase { title(locale: {locale: $locale}) assetFileUrl type } } whatIsNew } } totalCount }}";
 
-    public string Hash { get; } = "b8a42c57f99e04898620cc71ff5bafa2a1b08872a545eb53e0d077e2b81b1e62";
+    public string Hash { get; } = "715397f5ce4b36de54c405b7971476dacdef77610048d6c238bf02409edd6926";
 
     public string OperationName { get; } = "SearchLibraries";
 

@@ -8,6 +8,7 @@ namespace Dorbeza.Models.GraphQL
     [global::System.Text.Json.Serialization.JsonSerializableAttribute(typeof(global::Dorbeza.Models.GraphQL.GraphQLRequest<global::Dorbeza.Models.GraphQL.Unit>))]
     [global::System.Text.Json.Serialization.JsonSerializableAttribute(typeof(global::Dorbeza.Models.GraphQL.GraphQLError))]
     [global::System.Text.Json.Serialization.JsonSerializableAttribute(typeof(global::Dorbeza.Models.GraphQL.GraphQLLocation))]
+    [global::System.Text.Json.Serialization.JsonSerializableAttribute(typeof(global::Dorbeza.Models.GraphQL.GraphQLExtensions))]
     public partial class GraphQLJsonContext : global::System.Text.Json.Serialization.JsonSerializerContext
     {
     }

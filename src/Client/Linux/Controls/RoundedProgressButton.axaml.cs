@@ -4,7 +4,7 @@ using Avalonia.Data;
 using Avalonia.Input;
 using Avalonia.Interactivity;
 using CommunityToolkit.Mvvm.Input;
-using DorbezaHub.Core.Downloader;
+using MuseHub.Core.Downloader;
 
 namespace Dorbeza.Client.Linux.Controls;
 
@@ -42,7 +42,7 @@ public partial class RoundedProgressButton : UserControl {
     }
 
     public static readonly StyledProperty<DownloadState> DownloadStateProperty =
-        AvaloniaProperty.Register<RoundedProgressButton, DownloadState>("DownloadState", DownloadState.Download,
+        AvaloniaProperty.Register<RoundedProgressButton, DownloadState>("DownloadState", DownloadState.None,
             false, BindingMode.OneWay, null, null, false);
 
     public DownloadState DownloadState => GetValue(DownloadStateProperty);
@@ -113,7 +113,7 @@ public partial class RoundedProgressButton : UserControl {
         var productString = string.IsNullOrEmpty(Product) ? string.Empty : " " + Product;
         UpdateProgressRing();
         switch (DownloadState) {
-            case DownloadState.Download:
+            case DownloadState.None:
                 DescriptiveString = L.Localized("Download") + productString;
                 UninstallButton.IsVisible = false;
                 GetButton.IsVisible = true;
@@ -155,7 +155,7 @@ public partial class RoundedProgressButton : UserControl {
     private void UpdateProgressRing() {
         // The ring overlays the round pause/resume button, so it shows only in Downloading,
         // Installing and Paused.
-        var showRing = DownloadState is not DownloadState.Download and not DownloadState.Installed;
+        var showRing = DownloadState is not DownloadState.None and not DownloadState.Installed;
         // Downloading at exactly 0 spins until the first progress arrives, Installing always
         // spins, and Paused keeps the determinate ring at its last value.
         var needsIndeterminate = DownloadState is DownloadState.Downloading

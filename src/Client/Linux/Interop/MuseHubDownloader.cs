@@ -85,13 +85,13 @@ public class MuseHubDownloader
         
         _logger.LogInformation("[MuseDownloaderInitialStateCallbackHandler] ID: {id}, Name: {name}, Item Type: {type}, State: {state}, Version: {version}, Is Hidden: {is_hidden}", id, name, itemType, state, version, isHidden);
         // Initial states carry no progress, speed or time left, so those are reported as zero; any
-        // InitialState value without a case here shows as NotInstalled.
+        // InitialState value without a case here shows as None.
         _museHubStateManager.UpdateItemState(itemType, id, name, version, 0, state switch
         {
             InitialState.Installed => DownloadState.Installed,
             InitialState.Downloading => DownloadState.Downloading,
             InitialState.Paused => DownloadState.Paused,
-            _ => DownloadState.NotInstalled
+            _ => DownloadState.None
         }, 0, 0, isHidden == 1);
     }
 
@@ -527,7 +527,7 @@ public class MuseHubDownloader
         return NativeInterop.MuseHubDownloader_setInstrumentDownloadLocation(downloadLocation, 0);
     }
 
-    public async Task<ValueResult> StartInstrumentLibraryDownloadAsync(string id, CancellationToken cancellationToken)
+    public async Task<ValueResult> StartInstrumentLibraryDownloadAsync(string id, CancellationToken cancellationToken = default)
     {
         if (!_init)
         {

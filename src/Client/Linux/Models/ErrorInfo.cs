@@ -1,5 +1,4 @@
 using Dorbeza.Services;
-using Muse.Utils;
 using MuseHub.Core;
 
 namespace Dorbeza.Client.Linux.Models;

@@ -24,7 +24,7 @@ public class ItemManager
    /// </summary>
    public async Task InvokeLibraryAsync(LibraryModel library, CancellationToken cancellationToken)
    {
-      var state = _museHubStateManager.GetItemState(ItemType.Software, library.Id);
+      var state = _museHubStateManager.GetItemState(ItemType.Library, library.Id);
       // A library with no tracked state is treated as never downloaded.
       if (state == null || state.State == DownloadState.None)
       {
@@ -37,7 +37,7 @@ public class ItemManager
       else if (state.State == DownloadState.Downloading)
       {
          // Stopping a running download uses the same delete call as uninstalling.
-         var stopDownloadResult = _museHubDownloader.DeleteDownload(ItemType.Software, library.Id);
+         var stopDownloadResult = _museHubDownloader.DeleteDownload(ItemType.Library, library.Id);
          if (stopDownloadResult.IsFailure)
          {
             await _dialogService.AlertQueuedAsync(stopDownloadResult.Error, L.Localized("Unable to stop downloading") + " " + library.Title);
@@ -45,7 +45,7 @@ public class ItemManager
       }
       else if (state.State == DownloadState.Paused)
       {
-         var resumeResult = _museHubDownloader.ResumeDownload(ItemType.Software, library.Id);
+         var resumeResult = _museHubDownloader.ResumeDownload(ItemType.Library, library.Id);
          if (resumeResult.IsFailure)
          {
             await _dialogService.AlertQueuedAsync(resumeResult.Error, L.Localized("Unable to resume downloading") + " " + library.Title);
@@ -53,7 +53,7 @@ public class ItemManager
       }
       else if (state.State == DownloadState.Installed)
       {
-         var deleteResult = _museHubDownloader.DeleteDownload(ItemType.Software, library.Id);
+         var deleteResult = _museHubDownloader.DeleteDownload(ItemType.Library, library.Id);
          if (deleteResult.IsFailure)
          {
             await _dialogService.AlertQueuedAsync(deleteResult.Error, L.Localized("Unable to uninstall") + " " + library.Title);

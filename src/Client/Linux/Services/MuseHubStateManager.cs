@@ -5,7 +5,7 @@ using MuseHub.Core.CoreTypes;
 using MuseHub.Core.Downloader;
 using Dorbeza.Client.Linux.Models;
 using Dorbeza.Client.Linux.Helpers;
-using Dorbeza.Client.Linux.Messages;
+using Dorbeza.Client.Linux.MvvmMessages;
 using Microsoft.Extensions.Logging;
 
 namespace Dorbeza.Client.Linux.Services;

@@ -1,7 +1,7 @@
 using CommunityToolkit.Mvvm.ComponentModel;
 using Microsoft.Extensions.Logging;
-using DorbezaHub.Core;
-using DorbezaHub.Core.Analytics;
+using MuseHub.Core;
+using MuseHub.Core.Analytics;
 using Dorbeza.Client.Linux;
 using Dorbeza.Client.Linux.Models;
 using Dorbeza.Generated.Cosmos;
@@ -24,10 +24,10 @@ public class SettingsService : ObservableObject
 	/// </summary>
 	private static string[] _oldClientSettingLocations = new string[4]
 	{
-		Path.Join(Environment.GetFolderPath(Environment.SpecialFolder.UserProfile), ".dorbeza-hub", "Settings.json"),
-		Path.Join(Environment.GetFolderPath(Environment.SpecialFolder.UserProfile), ".dorbeza-hub", "settings.json"),
-		Path.Join(Environment.GetFolderPath(Environment.SpecialFolder.UserProfile), ".dorbeza-sounds-manager", "Settings.json"),
-		Path.Join(Environment.GetFolderPath(Environment.SpecialFolder.UserProfile), ".dorbeza-sounds-manager", "settings.json")
+		Path.Join(Environment.GetFolderPath(Environment.SpecialFolder.UserProfile), ".muse-hub", "Settings.json"),
+		Path.Join(Environment.GetFolderPath(Environment.SpecialFolder.UserProfile), ".muse-hub", "settings.json"),
+		Path.Join(Environment.GetFolderPath(Environment.SpecialFolder.UserProfile), ".muse-sounds-manager", "Settings.json"),
+		Path.Join(Environment.GetFolderPath(Environment.SpecialFolder.UserProfile), ".muse-sounds-manager", "settings.json")
 	};
 
 	private readonly Dictionary<string, object> _settings;
@@ -73,11 +73,11 @@ public class SettingsService : ObservableObject
 		}
 	}
 
-	public string DorbezaDownloadLocation
+	public string MuseDownloadLocation
 	{
 		get
 		{
-			return GetSetting(Constants.DefaultDorbezaSoundsDownloadLocation);
+			return GetSetting(Constants.DefaultMuseSoundsDownloadLocation);
 		}
 		set
 		{
@@ -168,13 +168,13 @@ public class SettingsService : ObservableObject
 				_logger.LogInformation("Old common settings file exists! Migrating these values to the client settings file", Array.Empty<object>());
 				using JsonDocument jsonDocument = JsonDocument.Parse(File.ReadAllText(Constants.OldCommonSettingLocation));
 				JsonElement rootElement = jsonDocument.RootElement;
-				if (rootElement.TryGetProperty("DorbezaDownloadLocation", out var value) && value.ValueKind == JsonValueKind.String)
+				if (rootElement.TryGetProperty("MuseDownloadLocation", out var value) && value.ValueKind == JsonValueKind.String)
 				{
-					_logger.LogInformation("Extracted 'DorbezaDownloadLocation' setting from old common settings, migrating to client settings...", Array.Empty<object>());
+					_logger.LogInformation("Extracted 'MuseDownloadLocation' setting from old common settings, migrating to client settings...", Array.Empty<object>());
 					// Values imported here go only into memory. The settings file read below can
 					// still override them, and flag makes Reload save afterwards so they are
 					// written to disk.
-					_settings["DorbezaDownloadLocation"] = value.GetString() ?? Constants.DefaultDorbezaSoundsDownloadLocation;
+					_settings["MuseDownloadLocation"] = value.GetString() ?? Constants.DefaultMuseSoundsDownloadLocation;
 					flag = true;
 				}
 				rootElement = jsonDocument.RootElement;

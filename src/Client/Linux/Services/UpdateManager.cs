@@ -153,7 +153,7 @@ public class UpdateManager : ObservableObject
     /// When silent is true, per-item download failures are not shown as alerts; a failed catalog
     /// lookup is still returned to the caller.
     /// </summary>
-    public async Task<ValueResult> CheckForUpdatesAsync(bool silent, CancellationToken cancellationToken)
+    public async Task<ValueResult> CheckForUpdatesAsync(bool silent = false, CancellationToken cancellationToken = default)
     {
         try {
             // The token is checked again after the wait, because cancellation may arrive after the
@@ -238,7 +238,7 @@ public class UpdateManager : ObservableObject
             var libraryItems = _museHubStateManager.GetItemStateList()
                 .Where(x => 
                     x.State is DownloadState.Installed or DownloadState.Unknown && 
-                    x.ItemType == ItemType.InstrumentLibrary);
+                    x.ItemType == ItemType.Library);
 
             var result = await _cosmos
                 .ExecuteAsync(SearchLibrariesQuery.Instance,
@@ -283,13 +283,13 @@ public class UpdateManager : ObservableObject
                         Id = cosmosPair.Id,
                         Name = cosmosPair.Title,
                         Image = !string.IsNullOrEmpty(cosmosPair.IconImageUrl) ? new(new(cosmosPair.IconImageUrl)) : default,
-                        ItemType = ItemType.InstrumentLibrary,
+                        ItemType = ItemType.Library,
                         Version = latestMuseVersion,
                         IsUpdating = item.State != DownloadState.Installed,
                         DownloadCommand = new AsyncRelayCommand(async token => {
                             
                             // Check the item state, we're skipping any items that are already downloading
-                            var itemState = _museHubStateManager.GetItemState(ItemType.InstrumentLibrary, cosmosPair.Id);
+                            var itemState = _museHubStateManager.GetItemState(ItemType.Library, cosmosPair.Id);
                             if(itemState is not null && 
                                itemState.State != DownloadState.Installed)
                                 return;

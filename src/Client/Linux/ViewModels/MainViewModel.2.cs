@@ -9,16 +9,10 @@ using Avalonia.Threading;
 using CommunityToolkit.Mvvm.ComponentModel;
 using CommunityToolkit.Mvvm.Input;
 using Microsoft.Extensions.Logging;
-using Microsoft.Extensions.Options;
-using Microsoft.Extensions.Primitives;
 using MsBox.Avalonia;
 using MuseHub.Core;
 using MuseHub.Core.CoreTypes;
 using Dorbeza.Client.Linux.Models;
-using Dorbeza.Client.Linux.Services.Cosmos;
-using Dorbeza.Client.Linux.Services.Logging;
-using Dorbeza.Client.Linux.Services.Muse;
-using Dorbeza.Client.Linux.Services.Sounds;
 using Dorbeza.Generated.Cosmos;
 
 namespace Dorbeza.Client.Linux.ViewModels;
@@ -44,41 +38,11 @@ public partial class MainViewModel : ObservableRecipient
     #region Commands
 
     /// <summary>
-    /// The generated command awaits LoadAsync, so CommunityToolkit.Mvvm blocks re-execution while a
+    /// The generated command awaits Init, so CommunityToolkit.Mvvm blocks re-execution while a
     /// load is running unless concurrent execution is enabled.
     /// </summary>
     [RelayCommand]
-    private async Task OnLoadAsync()                        => await LoadAsync();
-
-    [RelayCommand]
-    private void OnCancel()                                 => Cancel();
-
-    [RelayCommand]
-    private async Task OnRefreshAsync()                     => await RefreshAsync();
-
-    [RelayCommand]
-    private void OnSettingsClicked()                        => Nav.NavigateTo(PageType.Settings);
-
-    [RelayCommand]
-    private void OnAccountClicked()                         => Nav.NavigateTo(PageType.Account);
-
-    /// <summary>
-    /// The returned task is discarded, so the command completes at once and any failure from
-    /// pausing is not observed here.
-    /// </summary>
-    [RelayCommand]
-    private void OnTryPauseAllDownloadsClicked()            => BackgroundDownloader.TryPauseAllAsync();
-
-    [RelayCommand]
-    private void OnLibraryClicked(LibraryModel model)       => Explore.Navigate(ExploreCategory.Libraries, model);
-
-    #endregion
-    
-    #region Json Context Generation
-
-    [JsonSourceGenerationOptions(WriteIndented = false)]
-    [JsonSerializable(typeof(List<LibraryModel>))]
-    internal partial class LibraryModelListGenerationContext : JsonSerializerContext;
+    private async Task OnLoadAsync()                        => await Init();
 
     #endregion
 }

@@ -11,8 +11,6 @@ namespace Dorbeza.Client.Linux.ViewModels;
 
 public partial class MainViewModel : ObservableRecipient
 {
-    [JsonSourceGenerationOptions(WriteIndented = false)]
-    [JsonSerializable(typeof(List<LibraryModel>))]
     internal partial class LibraryModelListGenerationContext : JsonSerializerContext
     {
     }

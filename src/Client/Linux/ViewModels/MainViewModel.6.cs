@@ -8,7 +8,7 @@ using System.Text.Json.Serialization.Metadata;
 using CommunityToolkit.Mvvm.ComponentModel;
 using Dorbeza.Client.Linux.Models;
 using Dorbeza.Generated.Cosmos;
-using DorbezaHub.Core;
+using MuseHub.Core;
 
 namespace Dorbeza.Client.Linux.ViewModels;
 
@@ -149,9 +149,9 @@ public partial class MainViewModel : ObservableRecipient
 			{
 				return Create_SearchLibrariesResponse_ProductsSearchResult_Product_ProductLibrary_ProductPreviewArray(options);
 			}
-			if (type == typeof(DorbezaVersion))
+			if (type == typeof(MuseVersion))
 			{
-				return Create_DorbezaVersion(options);
+				return Create_MuseVersion(options);
 			}
 			if (type == typeof(List<LibraryModel>))
 			{
@@ -385,10 +385,10 @@ public partial class MainViewModel : ObservableRecipient
 		}
 
 		/// <summary>
-		/// Builds the read and write metadata for the four int fields of DorbezaVersion. Every
+		/// Builds the read and write metadata for the four int fields of MuseVersion. Every
 		/// setter throws, so a version can be written but reading one back with values fails.
 		/// </summary>
-		private static JsonPropertyInfo[] DorbezaVersionPropInit(JsonSerializerOptions options)
+		private static JsonPropertyInfo[] MuseVersionPropInit(JsonSerializerOptions options)
 		{
 			return new JsonPropertyInfo[4]
 			{
@@ -397,14 +397,14 @@ public partial class MainViewModel : ObservableRecipient
 				IsProperty = false,
 				IsPublic = true,
 				IsVirtual = false,
-				DeclaringType = typeof(global::DorbezaHub.Core.DorbezaVersion),
+				DeclaringType = typeof(global::MuseHub.Core.MuseVersion),
 				Converter = null,
-				Getter = (object obj) => ((global::DorbezaHub.Core.DorbezaVersion)obj).Major,
+				Getter = (object obj) => ((global::MuseHub.Core.MuseVersion)obj).Major,
 				Setter = delegate(object obj, int value)
 				{
 					// Deserialization cannot set this field, so any JSON that supplies Major for a
-					// DorbezaVersion throws here instead of being ignored.
-					throw new InvalidOperationException("The member 'DorbezaVersion.Major' has been annotated with the JsonIncludeAttribute but is not visible to the source generator.");
+					// MuseVersion throws here instead of being ignored.
+					throw new InvalidOperationException("The member 'MuseVersion.Major' has been annotated with the JsonIncludeAttribute but is not visible to the source generator.");
 				},
 				IgnoreCondition = null,
 				HasJsonInclude = true,
@@ -412,19 +412,19 @@ public partial class MainViewModel : ObservableRecipient
 				NumberHandling = null,
 				PropertyName = "Major",
 				JsonPropertyName = null,
-				AttributeProviderFactory = () => typeof(global::DorbezaHub.Core.DorbezaVersion).GetField("Major", BindingFlags.Instance | BindingFlags.Public | BindingFlags.NonPublic)
+				AttributeProviderFactory = () => typeof(global::MuseHub.Core.MuseVersion).GetField("Major", BindingFlags.Instance | BindingFlags.Public | BindingFlags.NonPublic)
 			}),
 			JsonMetadataServices.CreatePropertyInfo<int>(options, new JsonPropertyInfoValues<int>
 			{
 				IsProperty = false,
 				IsPublic = true,
 				IsVirtual = false,
-				DeclaringType = typeof(global::DorbezaHub.Core.DorbezaVersion),
+				DeclaringType = typeof(global::MuseHub.Core.MuseVersion),
 				Converter = null,
-				Getter = (object obj) => ((global::DorbezaHub.Core.DorbezaVersion)obj).Minor,
+				Getter = (object obj) => ((global::MuseHub.Core.MuseVersion)obj).Minor,
 				Setter = delegate(object obj, int value)
 				{
-					throw new InvalidOperationException("The member 'DorbezaVersion.Minor' has been annotated with the JsonIncludeAttribute but is not visible to the source generator.");
+					throw new InvalidOperationException("The member 'MuseVersion.Minor' has been annotated with the JsonIncludeAttribute but is not visible to the source generator.");
 				},
 				IgnoreCondition = null,
 				HasJsonInclude = true,
@@ -432,19 +432,19 @@ public partial class MainViewModel : ObservableRecipient
 				NumberHandling = null,
 				PropertyName = "Minor",
 				JsonPropertyName = null,
-				AttributeProviderFactory = () => typeof(global::DorbezaHub.Core.DorbezaVersion).GetField("Minor", BindingFlags.Instance | BindingFlags.Public | BindingFlags.NonPublic)
+				AttributeProviderFactory = () => typeof(global::MuseHub.Core.MuseVersion).GetField("Minor", BindingFlags.Instance | BindingFlags.Public | BindingFlags.NonPublic)
 			}),
 			JsonMetadataServices.CreatePropertyInfo<int>(options, new JsonPropertyInfoValues<int>
 			{
 				IsProperty = false,
 				IsPublic = true,
 				IsVirtual = false,
-				DeclaringType = typeof(global::DorbezaHub.Core.DorbezaVersion),
+				DeclaringType = typeof(global::MuseHub.Core.MuseVersion),
 				Converter = null,
-				Getter = (object obj) => ((global::DorbezaHub.Core.DorbezaVersion)obj).Rev,
+				Getter = (object obj) => ((global::MuseHub.Core.MuseVersion)obj).Rev,
 				Setter = delegate(object obj, int value)
 				{
-					throw new InvalidOperationException("The member 'DorbezaVersion.Rev' has been annotated with the JsonIncludeAttribute but is not visible to the source generator.");
+					throw new InvalidOperationException("The member 'MuseVersion.Rev' has been annotated with the JsonIncludeAttribute but is not visible to the source generator.");
 				},
 				IgnoreCondition = null,
 				HasJsonInclude = true,
@@ -452,19 +452,19 @@ public partial class MainViewModel : ObservableRecipient
 				NumberHandling = null,
 				PropertyName = "Rev",
 				JsonPropertyName = null,
-				AttributeProviderFactory = () => typeof(global::DorbezaHub.Core.DorbezaVersion).GetField("Rev", BindingFlags.Instance | BindingFlags.Public | BindingFlags.NonPublic)
+				AttributeProviderFactory = () => typeof(global::MuseHub.Core.MuseVersion).GetField("Rev", BindingFlags.Instance | BindingFlags.Public | BindingFlags.NonPublic)
 			}),
 			JsonMetadataServices.CreatePropertyInfo<int>(options, new JsonPropertyInfoValues<int>
 			{
 				IsProperty = false,
 				IsPublic = true,
 				IsVirtual = false,
-				DeclaringType = typeof(global::DorbezaHub.Core.DorbezaVersion),
+				DeclaringType = typeof(global::MuseHub.Core.MuseVersion),
 				Converter = null,
-				Getter = (object obj) => ((global::DorbezaHub.Core.DorbezaVersion)obj).Build,
+				Getter = (object obj) => ((global::MuseHub.Core.MuseVersion)obj).Build,
 				Setter = delegate(object obj, int value)
 				{
-					throw new InvalidOperationException("The member 'DorbezaVersion.Build' has been annotated with the JsonIncludeAttribute but is not visible to the source generator.");
+					throw new InvalidOperationException("The member 'MuseVersion.Build' has been annotated with the JsonIncludeAttribute but is not visible to the source generator.");
 				},
 				IgnoreCondition = null,
 				HasJsonInclude = true,
@@ -472,7 +472,7 @@ public partial class MainViewModel : ObservableRecipient
 				NumberHandling = null,
 				PropertyName = "Build",
 				JsonPropertyName = null,
-				AttributeProviderFactory = () => typeof(global::DorbezaHub.Core.DorbezaVersion).GetField("Build", BindingFlags.Instance | BindingFlags.Public | BindingFlags.NonPublic)
+				AttributeProviderFactory = () => typeof(global::MuseHub.Core.MuseVersion).GetField("Build", BindingFlags.Instance | BindingFlags.Public | BindingFlags.NonPublic)
 			})
 			};
 		}
@@ -481,7 +481,7 @@ public partial class MainViewModel : ObservableRecipient
 		/// Writes the four fields in a fixed order, Major, Minor, Rev, Build, with no null check,
 		/// so a version always serializes as an object holding four numbers.
 		/// </summary>
-		private void DorbezaVersionSerializeHandler(Utf8JsonWriter writer, global::DorbezaHub.Core.DorbezaVersion value)
+		private void MuseVersionSerializeHandler(Utf8JsonWriter writer, global::MuseHub.Core.MuseVersion value)
 		{
 			writer.WriteStartObject();
 			writer.WriteNumber(PropName_Major, value.Major);

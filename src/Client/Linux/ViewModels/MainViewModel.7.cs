@@ -1,6 +1,5 @@
 using System;
 using System.Collections.Generic;
-using System.Reactive.Linq;
 using System.Text.Json.Serialization;
 using System.Text.Json;
 using System.Threading.Tasks;
@@ -12,9 +11,6 @@ using MsBox.Avalonia;
 using MsBox.Avalonia.Enums;
 using Dorbeza.Client.Linux.Models;
 using Dorbeza.Client.Linux.Services;
-using Dorbeza.Client.Linux.Utilities;
-using MuseHub.Core.Auth;
-using MuseHub.Core.CosmosAPI;
 using CommunityToolkit.Mvvm.Input;
 using MuseHub.Core;
 
@@ -22,8 +18,6 @@ namespace Dorbeza.Client.Linux.ViewModels;
 
 public partial class MainViewModel : ObservableRecipient
 {
-    [JsonSourceGenerationOptions(WriteIndented = false)]
-    [JsonSerializable(typeof(List<LibraryModel>))]
     internal partial class LibraryModelListGenerationContext : JsonSerializerContext;
 
     /// <summary>
@@ -40,8 +34,8 @@ public partial class MainViewModel : ObservableRecipient
         // Any non-empty token counts as signed in; the token is not validated here.
         AuthState =
             string.IsNullOrEmpty(_coreAuth.GetToken())
-                ? LoginState.SignedOut
-                : LoginState.SignedIn;
+                ? Auth.LoginState.SignedOut
+                : Auth.LoginState.SignedIn;
 
         var updateResult = await UpdateManager.CheckForUpdatesAsync();
         // A failed update check only logs a warning so startup still continues to migrations and

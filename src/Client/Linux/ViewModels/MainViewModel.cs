@@ -114,7 +114,7 @@ public partial class MainViewModel : ObservableRecipient
             await _dispatcherService.RunOnUIThreadAsync(UpdateStatusPanel);
         };
 
-        // When the state manager has no entry for the item, a NotInstalled state is built so the
+        // When the state manager has no entry for the item, a None state is built so the
         // UI still resets that item.
         _museHubStateManager.ItemStateChanged += async (s, e) =>
         {
@@ -122,7 +122,7 @@ public partial class MainViewModel : ObservableRecipient
             {
                 ItemType = e.ItemType,
                 Id       = e.ItemId,
-                State    = DownloadState.NotInstalled
+                State    = DownloadState.None
             };
 
             // The completion dialog is sent only for an Updated reason on this one item id, and
@@ -268,15 +268,15 @@ public partial class MainViewModel : ObservableRecipient
                 }
             }
             
-            // Items is never cleared here, so each successful refresh appends the whole list again
-            // after whatever is already shown.
+            // Each refresh replaces what is shown with the whole list.
+            Items.Clear();
             Items.AddRange(libraries, library =>
             {
                 library.ClickedCommand = LibraryClickedCommand;
                 library.InvokedCommand = new AsyncRelayCommand<LibraryModel>(OnLibraryInvokedAsync);
                 // The initial progress comes from the state manager; later changes arrive through
                 // the ItemStateChanged handler.
-                library.Progress.SetState(_museHubStateManager.GetItemState(ItemType.library, library.Id));
+                library.Progress.SetState(_museHubStateManager.GetItemState(ItemType.Library, library.Id));
             });
         }
         finally

@@ -9,8 +9,6 @@ namespace Dorbeza.Client.Linux.ViewModels
     public partial class MainViewModel : global::CommunityToolkit.Mvvm.ComponentModel.ObservableRecipient
     {
         [global::System.CodeDom.Compiler.GeneratedCodeAttribute("System.Text.Json.SourceGeneration", "9.0.12.47515")]
-        [global::System.Text.Json.Serialization.JsonSourceGenerationOptionsAttribute(WriteIndented = false)]
-        [global::System.Text.Json.Serialization.JsonSerializableAttribute(typeof(global::System.Collections.Generic.List<global::Dorbeza.Client.Linux.Models.LibraryModel>))]
         internal partial class LibraryModelListGenerationContext : global::System.Text.Json.Serialization.JsonSerializerContext, global::System.Text.Json.Serialization.Metadata.IJsonTypeInfoResolver
         {
             private static global::System.Text.Json.Serialization.Metadata.JsonPropertyInfo[] LibraryModelPropInit(global::System.Text.Json.JsonSerializerOptions options)
@@ -234,13 +232,13 @@ namespace Dorbeza.Client.Linux.ViewModels
                 };
                 properties[10] = global::System.Text.Json.Serialization.Metadata.JsonMetadataServices.CreatePropertyInfo(options, info10);
 
-                var info11 = new global::System.Text.Json.Serialization.Metadata.JsonPropertyInfoValues<global::DorbezaHub.Core.DorbezaVersion>
+                var info11 = new global::System.Text.Json.Serialization.Metadata.JsonPropertyInfoValues<global::MuseHub.Core.MuseVersion>
                 {
                     IsProperty = true,
                     IsPublic = true,
                     IsVirtual = false,
                     DeclaringType = typeof(global::Dorbeza.Client.Linux.Models.LibraryModel),
-                    Converter = (global::System.Text.Json.Serialization.JsonConverter<global::DorbezaHub.Core.DorbezaVersion>)ExpandConverter(typeof(global::DorbezaHub.Core.DorbezaVersion), new global::DorbezaHub.Core.DorbezaVersion.JsonConverter(), options, true),
+                    Converter = (global::System.Text.Json.Serialization.JsonConverter<global::MuseHub.Core.MuseVersion>)ExpandConverter(typeof(global::MuseHub.Core.MuseVersion), new global::MuseHub.Core.MuseVersion.JsonConverter(), options, true),
                     Getter = static obj => ((global::Dorbeza.Client.Linux.Models.LibraryModel)obj).Version,
                     Setter = static (obj, value) => ((global::Dorbeza.Client.Linux.Models.LibraryModel)obj).Version = value!,
                     IgnoreCondition = null,
@@ -249,7 +247,7 @@ namespace Dorbeza.Client.Linux.ViewModels
                     NumberHandling = null,
                     PropertyName = "Version",
                     JsonPropertyName = null,
-                    AttributeProviderFactory =  static () => typeof(global::Dorbeza.Client.Linux.Models.LibraryModel).GetProperty("Version", global::System.Reflection.BindingFlags.Public | global::System.Reflection.BindingFlags.NonPublic | global::System.Reflection.BindingFlags.Instance, binder: null, returnType: typeof(global::DorbezaHub.Core.DorbezaVersion), types: global::System.Array.Empty<global::System.Type>(), modifiers: null),
+                    AttributeProviderFactory =  static () => typeof(global::Dorbeza.Client.Linux.Models.LibraryModel).GetProperty("Version", global::System.Reflection.BindingFlags.Public | global::System.Reflection.BindingFlags.NonPublic | global::System.Reflection.BindingFlags.Instance, binder: null, returnType: typeof(global::MuseHub.Core.MuseVersion), types: global::System.Array.Empty<global::System.Type>(), modifiers: null),
                 };
                 properties[11] = global::System.Text.Json.Serialization.Metadata.JsonMetadataServices.CreatePropertyInfo(options, info11);
 

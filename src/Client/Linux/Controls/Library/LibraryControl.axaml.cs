@@ -18,5 +18,11 @@ namespace Dorbeza.Client.Linux.Controls.Library
         /// </summary>
         public static readonly StyledProperty<LibraryModel?> LibraryProperty =
             AvaloniaProperty.Register<LibraryControl, LibraryModel?>("Library", defaultValue: null, defaultBindingMode: Avalonia.Data.BindingMode.OneWay);
+
+        public LibraryModel? Library
+        {
+            get => GetValue(LibraryProperty);
+            set => SetValue(LibraryProperty, value);
+        }
     }
 }

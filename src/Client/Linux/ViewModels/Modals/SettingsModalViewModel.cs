@@ -124,7 +124,7 @@ public partial class SettingsModalViewModel : ObservableRecipient, IModal
 
         var downloads = _museHubDownloader;
         var setLocationResult = downloads.SetInstrumentDownloadLocation(MuseDownloadLocation);
-        if (setLocationResult != Downloader.SetFolderResult.Success)
+        if (setLocationResult != Downloader.SetFolderResult.Ok)
         {
             SettingsService_OnReload(this, EventArgs.Empty);
             await _dialogService.AlertQueuedAsync(setLocationResult.ToString(), L.Localized("Unable to set download location"));
