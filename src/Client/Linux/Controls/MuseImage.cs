@@ -28,6 +28,12 @@ public class MuseImage : Control
     /// </summary>
     public static readonly StyledProperty<ImageSet> ImageSetProperty =
         AvaloniaProperty.Register<MuseImage, ImageSet>(nameof(ImageSet));
+
+    public ImageSet ImageSet
+    {
+        get => GetValue(ImageSetProperty);
+        set => SetValue(ImageSetProperty, value);
+    }
     
     /// <summary>
     /// Defines the <see cref="Source"/> property.

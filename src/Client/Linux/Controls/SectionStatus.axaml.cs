@@ -10,26 +10,29 @@ namespace Dorbeza.Client.Linux.Controls;
 /// </summary>
 public partial class SectionStatus : UserControl
 {
-    public static readonly AvaloniaProperty<bool> IsLoadingProperty =
+    public static readonly StyledProperty<bool> IsLoadingProperty =
         AvaloniaProperty.Register<SectionStatus, bool>(nameof(IsLoading));
 
-    public static readonly AvaloniaProperty<bool> IsErrorProperty =
+    public static readonly StyledProperty<bool> IsErrorProperty =
         AvaloniaProperty.Register<SectionStatus, bool>(nameof(IsError));
 
     /// <summary>
-    /// Only read through the XAML bindings; no CLR wrapper is declared.
+    /// Only read through the XAML bindings.
     /// </summary>
-    public static readonly AvaloniaProperty<string?> ErrorMessageProperty =
+    public static readonly StyledProperty<string?> ErrorMessageProperty =
         AvaloniaProperty.Register<SectionStatus, string?>("ErrorMessage");
 
-    public static readonly AvaloniaProperty<ICommand?> CancelCommandProperty =
+    public static readonly StyledProperty<ICommand?> CancelCommandProperty =
         AvaloniaProperty.Register<SectionStatus, ICommand?>("CancelCommand");
 
-    public static readonly AvaloniaProperty<ICommand?> RefreshCommandProperty =
+    public static readonly StyledProperty<ICommand?> RefreshCommandProperty =
         AvaloniaProperty.Register<SectionStatus, ICommand?>("RefreshCommand");
 
     public bool IsLoading => GetValue(IsLoadingProperty);
     public bool IsError => GetValue(IsErrorProperty);
+    public string? ErrorMessage { get => GetValue(ErrorMessageProperty); set => SetValue(ErrorMessageProperty, value); }
+    public ICommand? CancelCommand { get => GetValue(CancelCommandProperty); set => SetValue(CancelCommandProperty, value); }
+    public ICommand? RefreshCommand { get => GetValue(RefreshCommandProperty); set => SetValue(RefreshCommandProperty, value); }
 
     public SectionStatus()
     {

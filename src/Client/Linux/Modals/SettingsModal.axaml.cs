@@ -3,7 +3,7 @@ using Avalonia.Data;
 using Avalonia.Input;
 using Avalonia.Interactivity;
 using Dorbeza.Client.Linux.ViewModels.Modals;
-using Dorbeza.Client.Linux.ViewModels.Navigation;
+using Dorbeza.Client.Linux.Models.Navigation;
 using System.Collections.Generic;
 
 namespace Dorbeza.Client.Linux.Modals;

@@ -47,8 +47,8 @@ public class LibraryModel : ObservableObject
 
     [JsonIgnore]
     public string DownloadSizeFormatted =>
-        UnitHelpers.GetFriendlyByteString(DownloadSize).size + " " +
-        UnitHelpers.GetFriendlyByteString(DownloadSize).units;
+        UnitHelpers.GetFriendlyByteString(DownloadSize).value + " " +
+        UnitHelpers.GetFriendlyByteString(DownloadSize).unit;
 
     [JsonIgnore] public string ViewDetailText => L.Localized("View") + " " + Title;
 
@@ -56,6 +56,14 @@ public class LibraryModel : ObservableObject
     [JsonIgnore] public IAsyncRelayCommand<LibraryModel> InvokedCommand { get; set; }
 
     [JsonIgnore] public UIProgressModel Progress { get; }
+
+    /// <summary>
+    /// Used when the cached list is read back; the properties are then set one by one.
+    /// </summary>
+    public LibraryModel()
+    {
+        Progress = new UIProgressModel();
+    }
 
     public LibraryModel(
         Dorbeza.Generated.Cosmos.SearchLibrariesResponse_ProductsSearchResult_Product_ProductLibrary data)

@@ -5,6 +5,7 @@ using Microsoft.Extensions.Logging;
 using Microsoft.Extensions.DependencyInjection;
 using Models;
 using MuseHub.Core;
+using MuseHub.Core.Analytics;
 using Dorbeza.Generated.Cosmos;
 using Dorbeza.Services;
 using System;

@@ -50,7 +50,7 @@ public class DialogService : IDialogService
     public async Task<string?> PickFolderAsync()
     {
         // Returns null when there is no window, which callers treat as a cancelled pick.
-        if (App.Current.MuseWindow?.GetVisualRoot() is not TopLevel topLevel)
+        if (TopLevel.GetTopLevel(App.Current.MuseWindow) is not TopLevel topLevel)
             return null;
 
         var storageProvider = topLevel.StorageProvider;

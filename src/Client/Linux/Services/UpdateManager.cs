@@ -10,6 +10,7 @@ using Dorbeza.Generated.Cosmos;
 using Dorbeza.Services;
 using MuseHub.Core;
 using MuseHub.Core.CoreTypes;
+using MuseHub.Core.Downloader;
 
 namespace Dorbeza.Client.Linux.Services;
 

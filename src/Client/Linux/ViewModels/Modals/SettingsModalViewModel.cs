@@ -8,6 +8,7 @@ using Models.Navigation;
 using MsBox.Avalonia.Dto;
 using MsBox.Avalonia.Enums;
 using Dorbeza.Client.Linux.Interop;
+using Dorbeza.Client.Linux.Models;
 using Dorbeza.Client.Linux.Services;
 using Dorbeza.Generated.Cosmos;
 using MuseHub.Core;
@@ -124,7 +125,7 @@ public partial class SettingsModalViewModel : ObservableRecipient, IModal
 
         var downloads = _museHubDownloader;
         var setLocationResult = downloads.SetInstrumentDownloadLocation(MuseDownloadLocation);
-        if (setLocationResult != Downloader.SetFolderResult.Ok)
+        if (setLocationResult != MuseHub.Core.Downloader.SetFolderResult.Ok)
         {
             SettingsService_OnReload(this, EventArgs.Empty);
             await _dialogService.AlertQueuedAsync(setLocationResult.ToString(), L.Localized("Unable to set download location"));
