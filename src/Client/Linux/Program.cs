@@ -102,6 +102,7 @@ public static class Program
             })
             .UseX11()
             .UseSkia()
+            .UseHarfBuzz()
             .WithInterFont()
             .LogToTrace();
     }
