@@ -14,9 +14,9 @@ public class HeadlessDialogService : IDialogService
     {
         System.Console.WriteLine(title + " : " + question);
         System.Console.WriteLine("[Y] yes, [N] no");
-        // Any key other than Y or y counts as No.
-        var response = System.Console.ReadKey();
-        return Task.FromResult(response.KeyChar is 'Y' or 'y');
+        // Any key other than Y or y counts as No. ReadKey throws when stdin is a pipe, so then a character is read.
+        var response = System.Console.IsInputRedirected ? (char)System.Console.Read() : System.Console.ReadKey().KeyChar;
+        return Task.FromResult(response is 'Y' or 'y');
     }
 
     public Task<string?> PickFolderAsync()
