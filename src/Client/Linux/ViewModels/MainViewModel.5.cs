@@ -14,12 +14,8 @@ public partial class MainViewModel : ObservableRecipient
 {
     internal partial class LibraryModelListGenerationContext : JsonSerializerContext
     {
-        private JsonTypeInfo<double>? _Double;
-        private JsonTypeInfo<double?>? _NullableDouble;
-        private JsonTypeInfo<ImageSet>? _ImageSet;
         private JsonTypeInfo<LibraryModel>? _LibraryModel;
         private JsonTypeInfo<List<LibraryModel>>? _ListLibraryModel;
-        private JsonTypeInfo<global::MuseHub.Core.MuseVersion>? _MuseVersion;
         private JsonTypeInfo<global::Dorbeza.Generated.Cosmos.ProductPreviewAssetType>? _ProductPreviewAssetType;
         private JsonTypeInfo<global::Dorbeza.Generated.Cosmos.ProductType>? _ProductType;
         private JsonTypeInfo<global::System.Uri>? _Uri;
