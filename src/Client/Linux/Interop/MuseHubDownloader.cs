@@ -353,6 +353,7 @@ public class MuseHubDownloader
             if (Directory.Exists(Path.Combine(Constants.DefaultMuseSoundsDownloadLocation, "Muse Sounds")))
             {
                 museSoundsDefaultDirToUse = Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.UserProfile), "Muse Sounds Migrated");
+                Directory.CreateDirectory(museSoundsDefaultDirToUse);
             }
             
             var museSoundsRenamedDir = Path.Combine(museSoundsDefaultDirToUse, "Muse Sounds");
