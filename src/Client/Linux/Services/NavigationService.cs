@@ -88,7 +88,7 @@ public class NavigationService
             _logger.LogInformation("Opening Url: {Url}", escapedUrl);
             var startInfo = new ProcessStartInfo()
             {
-                FileName = "open"
+                FileName = "xdg-open"
             };
             startInfo.ArgumentList.Add(uri.ToString());
             // The process is started but not awaited. Start failures are logged and shown in an
