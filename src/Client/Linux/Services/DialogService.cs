@@ -55,7 +55,7 @@ public class DialogService : IDialogService
 
         var storageProvider = topLevel.StorageProvider;
         var folder = await storageProvider.OpenFolderPickerAsync(new FolderPickerOpenOptions { AllowMultiple = false });
-        // Null when nothing was chosen. AbsolutePath is URI-escaped, so a space comes back as %20.
-        return folder.FirstOrDefault()?.Path.AbsolutePath;
+        // Null when nothing was chosen. LocalPath is the unescaped file path, so a space stays a space.
+        return folder.FirstOrDefault()?.Path.LocalPath;
     }
 }
