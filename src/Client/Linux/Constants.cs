@@ -19,11 +19,11 @@ public static class Constants {
 	public static string AppDataPath => Path.Join(Environment.GetFolderPath(Environment.SpecialFolder.UserProfile), ".local", "share", "muse-sounds-manager");
 	public static string DefaultMuseSoundsDownloadLocation => Environment.GetFolderPath(Environment.SpecialFolder.UserProfile);
 	/// <summary>
-	/// Caches live under /tmp, so they can be cleared on reboot. Settings and logs stay under the
-	/// profile's .local/share.
+	/// Caches live under the profile's .cache, where no other user can read or replace them.
+	/// Settings and logs stay under the profile's .local/share.
 	/// </summary>
-	public static string ImagesCachePath => Path.Join("/tmp/muse-sounds-manager/cache", "images");
-	public static string RequestsCachePath => Path.Join("/tmp/muse-sounds-manager/cache", "requests");
+	public static string ImagesCachePath => Path.Join(Environment.GetFolderPath(Environment.SpecialFolder.UserProfile), ".cache", "muse-sounds-manager", "images");
+	public static string RequestsCachePath => Path.Join(Environment.GetFolderPath(Environment.SpecialFolder.UserProfile), ".cache", "muse-sounds-manager", "requests");
 	public static string LogPath => Path.Join(AppDataPath, "logs");
 	public static string SettingLocation => Path.Join(AppDataPath, "settings.json");
 	public static string OldCommonSettingLocation => Path.Join("/srv/muse-hub", "Settings.json");

@@ -193,12 +193,11 @@ public class MuseHubDownloader
                 _logger.LogInformation(
                     "Unable to find /usr/bin/dnf or /usr/bin/dpkg. Attempting to open package manually");
                 
-                Directory.CreateDirectory(Path.Join("/tmp/muse-sounds-manager", "installers"));
+                var installersDir = Directory.CreateTempSubdirectory("muse-sounds-manager-installers-").FullName;
                 
-                // The package is copied to a fixed temp folder, overwriting any earlier copy with
-                // the same name, so the file still exists for the opener outside the extracted
-                // folder.
-                var tempFileToUse = Path.Join("/tmp/muse-sounds-manager", "installers", Path.GetFileName(file));
+                // The package is copied to a new temp folder that only this user can open, so the
+                // file still exists for the opener outside the extracted folder.
+                var tempFileToUse = Path.Join(installersDir, Path.GetFileName(file));
                 
                 File.Copy(file, tempFileToUse, true);
                 

@@ -239,9 +239,8 @@ public partial class SettingsModalViewModel : ObservableRecipient, IModal
         // A short date such as 3/14/2025 becomes 3_14_2025, since '/' would otherwise split the
         // path into folders. The result depends on the current culture.
         var logDirectory = "MuseSounds Manager Logs " + DateTime.Now.ToShortDateString().Replace('/', '_');
-        var collectedLogsLocation = Path.Combine("/tmp/muse-sounds-manager", logDirectory);
-        // Copies go into the same folder for the same day and overwrite earlier copies there.
-        Directory.CreateDirectory(collectedLogsLocation);
+        // Each gathering makes its own new temp folder, which only this user can open.
+        var collectedLogsLocation = Directory.CreateTempSubdirectory(logDirectory + " ").FullName;
 
         foreach (var (logName, logFile) in logsToCollect)
         {
