@@ -1,4 +1,6 @@
 // Jobs reached from the window (J1-J5, J7-J9, J12, J13): the program's MainWindow under Avalonia.Headless.
+using System.Net;
+using System.Net.Sockets;
 using Avalonia;
 using Avalonia.Controls;
 using Avalonia.Controls.Primitives;
@@ -62,6 +64,20 @@ public class WindowTests
     public async Task J1_Browse_TilesThenCacheWhenOfflineThenError()
     {
         var w = await Window();
+        // An image set twice, the first load answered last and with no image: the second image stays.
+        var slow = new TcpListener(IPAddress.Loopback, 0);
+        slow.Start();
+        var image = new MuseImage { ImageSet = new(new Uri($"http://127.0.0.1:{((IPEndPoint)slow.LocalEndpoint).Port}/late.png")) };
+        using (var first = await slow.AcceptTcpClientAsync())
+        {
+            image.ImageSet = w.ViewModel.Items[0].IconImage;
+            await Env.Until(() => image.Source != null, 10, "the second image");
+            await first.GetStream().WriteAsync("HTTP/1.1 404 Not Found\r\nContent-Length: 0\r\n\r\n"u8.ToArray());
+            await Task.Delay(1000);
+            Assert.NotNull(image.Source);
+        }
+        slow.Stop();
+
         await Refresh(w); // a success writes the cache
         var titles = Api.Main.Libraries().Select(l => (string)l["title"]!).ToList();
         Assert.Equal(titles, All<LibraryControl>(w).Select(t => t.Library.Title));

@@ -171,6 +171,10 @@ public class MuseImage : Control
         await using (Stream? imageStream =
                      (await imageManager.LoadImageStreamAsync(imageSet.PrimaryImageUri, noCache)))
         {
+            // A newer ImageSet was set while this one loaded; only its own load sets Source.
+            if (imageSet != ImageSet)
+                return;
+
             if (imageStream is null)
             {
                 Source = null;
