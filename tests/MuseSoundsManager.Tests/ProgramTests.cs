@@ -32,13 +32,18 @@ public class ProgramTests
     public async Task J10_StartUpMigrations_SettingsLogsAndV1Downloads()
     {
         var home = Env.NewHome();
-        var v1 = Path.Combine(home, "custom", "Muse Hub Downloads");
+        // The saved location is the v1 default folder, which never held a library (no Instruments); its
+        // migration moves the location to HOME, which holds a custom v1 folder with a library.
+        var v1Default = Path.Combine(home, ".muse-hub", "downloads");
+        Directory.CreateDirectory(v1Default);
+        File.WriteAllText(Path.Combine(v1Default, ".dlcache"), "");
+        var v1 = Path.Combine(home, "Muse Hub Downloads");
         Directory.CreateDirectory(Path.Combine(v1, "Instruments", "old-lib"));
         File.WriteAllText(Path.Combine(v1, "Instruments", "old-lib", "a.smp"), "x");
         File.WriteAllText(Path.Combine(v1, ".dlcache"), "");
         Directory.CreateDirectory(Path.Combine(home, ".muse-hub", "logs"));
         File.WriteAllText(Path.Combine(home, ".muse-hub", "logs", "old.txt"), "old log");
-        File.WriteAllText(Path.Combine(home, ".muse-hub", "Settings.json"), new JsonObject { ["MuseDownloadLocation"] = Path.Combine(home, "custom") }.ToJsonString());
+        File.WriteAllText(Path.Combine(home, ".muse-hub", "Settings.json"), new JsonObject { ["MuseDownloadLocation"] = v1Default }.ToJsonString());
 
         var (code, _) = await Env.RunApp(home, "");
         Assert.Equal(0, code);
@@ -46,7 +51,18 @@ public class ProgramTests
         Assert.Equal(v1, (string)JsonNode.Parse(File.ReadAllText(Env.SettingsFile(home)))!["MuseDownloadLocation"]!);
         Assert.True(File.Exists(Path.Combine(v1, "Muse Sounds", "old-lib", "a.smp")));
         Assert.False(File.Exists(Path.Combine(v1, ".dlcache")));
+        Assert.False(File.Exists(Path.Combine(v1Default, ".dlcache")));
         Assert.Equal("old log", File.ReadAllText(AppData(home, "logs/old.txt")));
+
+        // A custom v1 folder with no library is migrated too, with no permission prompt.
+        home = Env.NewHome();
+        v1 = Path.Combine(home, "Muse Hub Downloads");
+        Directory.CreateDirectory(v1);
+        File.WriteAllText(Path.Combine(v1, ".dlcache"), "");
+        (code, var output) = await Env.RunApp(home, "n");
+        Assert.Equal(0, code);
+        Assert.DoesNotContain("chown", output);
+        Assert.False(File.Exists(Path.Combine(v1, ".dlcache")));
     }
 
     [Fact(Timeout = 120000)]

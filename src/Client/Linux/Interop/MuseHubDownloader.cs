@@ -358,9 +358,9 @@ public class MuseHubDownloader
             var museSoundsRenamedDir = Path.Combine(museSoundsDefaultDirToUse, "Muse Sounds");
 
             _logger.LogInformation("Moving sounds from {Old} to {New} ...", instrumentDir, museSoundsRenamedDir);
-            // This move is not guarded; if the source is missing or the target exists, the
-            // exception leaves Init without setting _init.
-            Directory.Move(instrumentDir, museSoundsRenamedDir);
+            // A v1 folder that never held a library has no Instruments folder, so nothing moves.
+            if (Directory.Exists(instrumentDir))
+                Directory.Move(instrumentDir, museSoundsRenamedDir);
             
             // The saved location is changed before the writability check, so a PERMISSION failure
             // still leaves the new location stored.
@@ -413,7 +413,8 @@ public class MuseHubDownloader
 
                     try
                     {
-                        Directory.Move(instrumentDir, museSoundsRenamedDir);
+                        if (Directory.Exists(instrumentDir))
+                            Directory.Move(instrumentDir, museSoundsRenamedDir);
                     }
                     catch (Exception)
                     {
