@@ -199,6 +199,8 @@ public class WindowTests
         const string id = "quiet-keys";
         var version = Api.Main.Libraries().Single(l => (string)l["id"]! == id)["latestVersion"]!.ToString();
         settings.AutomaticallyKeepSoundsUpToDate = false;
+        // A check whose wait is cancelled frees no slot it never took.
+        await Assert.ThrowsAnyAsync<OperationCanceledException>(() => updates.CheckForUpdatesAsync(true, new CancellationToken(true)));
         try
         {
             Click(Visible(Tile(w, id)));

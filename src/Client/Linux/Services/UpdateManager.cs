@@ -156,10 +156,11 @@ public class UpdateManager : ObservableObject
     /// </summary>
     public async Task<ValueResult> CheckForUpdatesAsync(bool silent = false, CancellationToken cancellationToken = default)
     {
+        // The slot is taken before the try, so a wait cancelled before it gets the slot does not
+        // free one it never held. The token is checked again after the wait, because cancellation
+        // may arrive after the slot is taken.
+        await _updateLock.WaitAsync(cancellationToken);
         try {
-            // The token is checked again after the wait, because cancellation may arrive after the
-            // slot is taken.
-            await _updateLock.WaitAsync(cancellationToken);
             cancellationToken.ThrowIfCancellationRequested();
             
             _logger.LogInformation("Checking for updates...");
