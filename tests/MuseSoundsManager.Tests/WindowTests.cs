@@ -187,6 +187,20 @@ public class WindowTests
         Click(ByCommand(modal, vm.ClearApplicationCache));
         await Env.Until(() => !File.Exists(cached), 10, "the cache to clear");
 
+        // Links go to the desktop's URL opener, xdg-open (here a script that writes down its argument).
+        var bin = Env.NewDir("bin");
+        var opened = Path.Combine(bin, "opened");
+        File.WriteAllText(Path.Combine(bin, "xdg-open"), $"#!/bin/sh\necho \"$1\" > '{opened}'\n");
+        File.SetUnixFileMode(Path.Combine(bin, "xdg-open"), UnixFileMode.UserRead | UnixFileMode.UserExecute);
+        var path = Environment.GetEnvironmentVariable("PATH");
+        Environment.SetEnvironmentVariable("PATH", bin + ":" + path);
+        try
+        {
+            Click(ByCommand(modal, vm.OpenPrivacyPolicyCommand));
+            await Env.Until(() => File.Exists(opened) && File.ReadAllText(opened).Contains("/privacy"), 10, "the link to open");
+        }
+        finally { Environment.SetEnvironmentVariable("PATH", path); }
+
         await CloseModal(w, modal);
     }
 
