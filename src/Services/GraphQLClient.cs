@@ -117,7 +117,7 @@ public sealed class GraphQLClient(ILogger<GraphQLClient> logger, IHttpClientFact
       try {
         result = await response.Content.ReadFromJsonAsync(responseTypeInfo, cancellationToken).ConfigureAwait(false);
       }
-      catch (Exception exc) {
+      catch (Exception exc) when (exc is not OperationCanceledException) {
         _logger.LogError(exc, "JSON Parse Error: {Message}", exc.Message);
         if (response.IsSuccessStatusCode) {
           return ValueResult<ResponseType, GraphQLClientError>.Failure(GraphQLClientError.JSON, exc);
@@ -155,10 +155,10 @@ public sealed class GraphQLClient(ILogger<GraphQLClient> logger, IHttpClientFact
       if (exc is HttpRequestException or TimeoutException or TimeoutRejectedException or BrokenCircuitException) {
         return ValueResult<ResponseType, GraphQLClientError>.Failure(GraphQLClientError.HttpConnection, L.Localized("httpConnectionError"));
       }
-      // TaskCanceledException is checked after the timeout types because a timeout from the client
-      // may also surface as a task cancellation; the order decides which error kind the caller
-      // sees.
-      if (exc is TaskCanceledException) {
+      // OperationCanceledException (and TaskCanceledException, which derives from it) is checked
+      // after the timeout types because a timeout from the client may also surface as a task
+      // cancellation; the order decides which error kind the caller sees.
+      if (exc is OperationCanceledException) {
         return ValueResult<ResponseType, GraphQLClientError>.Failure(GraphQLClientError.Canceled, L.Localized("cancelError"));
       }
 
@@ -175,13 +175,13 @@ public sealed class GraphQLClient(ILogger<GraphQLClient> logger, IHttpClientFact
       if (operationType == OperationType.Query) {
         string serializedExtensions = JsonSerializer.Serialize(request.Extensions, GraphQLJsonContext.Default.GraphQLExtensions);
 
-        // Variables and extensions are appended as raw JSON without URL escaping.
+        // Variables and extensions are appended as URL-escaped JSON.
         string endpointUri = httpClient.BaseAddress + "?operationName=" + request.OperationName;
         if (request.Variables != null) {
-          endpointUri += "&variables=" + JsonSerializer.Serialize(request.Variables, variableTypeInfo);
+          endpointUri += "&variables=" + Uri.EscapeDataString(JsonSerializer.Serialize(request.Variables, variableTypeInfo));
         }
 
-        endpointUri += "&extensions=" + serializedExtensions;
+        endpointUri += "&extensions=" + Uri.EscapeDataString(serializedExtensions);
         // Queries go as GET with operation name, variables and extensions in the query string; at
         // 5000 characters or more the same request body is POSTed instead.
         if (endpointUri.Length >= 5000) {
@@ -205,7 +205,7 @@ public sealed class GraphQLClient(ILogger<GraphQLClient> logger, IHttpClientFact
       try {
         apqResult = await apqResponse.Content.ReadFromJsonAsync(responseTypeInfo, cancellationToken).ConfigureAwait(false);
       }
-      catch (Exception exc) {
+      catch (Exception exc) when (exc is not OperationCanceledException) {
         _logger.LogError(exc, "JSON Parse Error: {Message}", exc.Message);
         if (apqResponse.IsSuccessStatusCode) {
           return ValueResult<ResponseType, GraphQLClientError>.Failure(GraphQLClientError.JSON, exc);

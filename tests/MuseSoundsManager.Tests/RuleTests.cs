@@ -53,7 +53,7 @@ public class GraphQLClientTests
 
     [Theory(Timeout = 30000)]
     [InlineData(false, "aurora-strings", false, GraphQLClientError.HttpConnection)]
-    [InlineData(true, "no-such-library", false, GraphQLClientError.GraphQL)]
+    [InlineData(true, "no-such#library", false, GraphQLClientError.GraphQL)] // a '#' reaches the server
     [InlineData(true, "aurora-strings", true, GraphQLClientError.Canceled)]
     public async Task ErrorKinds(bool serverUp, string id, bool canceled, GraphQLClientError expected)
     {
@@ -62,6 +62,7 @@ public class GraphQLClientTests
         var result = await client.ExecuteAsync(LibraryDownloadInfoQuery.Instance, new LibraryDownloadInfoArguments(id), new CancellationToken(canceled));
         Assert.True(result.IsFailure);
         Assert.Equal(expected, result.Reason);
+        if (expected == GraphQLClientError.GraphQL) Assert.Contains($"No library with id \"{id}\"", result.Error);
     }
 }
 
