@@ -125,6 +125,6 @@ public sealed record GraphQLResponseExtensions
 	/// </summary>
 	[JsonExtensionData]
 #pragma warning disable SA1011 // Closing square brackets should be spaced correctly
-	public Dictionary<string, JsonElement>? ExtensionData { get; }
+	public Dictionary<string, JsonElement>? ExtensionData { get; set; }
 #pragma warning restore SA1011
 }
